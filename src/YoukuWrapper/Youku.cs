@@ -54,7 +54,7 @@ namespace YoukuWrapper
             // The access token is read once, here. Every request signed by this instance uses this
             // value.
             AccessToken_ = UploadJobHelper.GetEncrypedString(DVR_YOUKU_REG_PATH, "token");
-            OpenAuth_ = new YoukuClient(ClientID_, Secret_, "https://gaming-portal.example/", AccessToken_);
+            OpenAuth_ = new YoukuClient(ClientID_, Secret_, Registry.GetValue(DVR_YOUKU_REG_PATH, "api_url", null) as string ?? "https://gaming-portal.example/", AccessToken_);
         }
         #region VideoUploadStartUpload
         /// <summary>
