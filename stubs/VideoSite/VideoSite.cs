@@ -77,8 +77,9 @@ namespace VideoSite
         private void serve(HttpListenerContext context)
         {
             NameValueCollection q = HttpUtility.ParseQueryString(context.Request.Url.Query);
-            MemoryStream body = new MemoryStream();
-            context.Request.InputStream.CopyTo(body);
+            MemoryStream stream = new MemoryStream();
+            context.Request.InputStream.CopyTo(stream);
+            byte[] body = stream.ToArray();
             string path = context.Request.Url.AbsolutePath;
             string name = path;
             JObject reply = null;
@@ -87,7 +88,7 @@ namespace VideoSite
             {
                 // upload_slice sends the slice's bytes as its body; elsewhere a body is a form.
                 if (!path.EndsWith("/upload_slice"))
-                    q.Add(HttpUtility.ParseQueryString(Encoding.UTF8.GetString(body.ToArray())));
+                    q.Add(HttpUtility.ParseQueryString(Encoding.UTF8.GetString(body)));
                 if (path == "/router/rest.json")
                 {
                     reply = router(q, ref name);
@@ -95,7 +96,7 @@ namespace VideoSite
                 }
                 else
                 {
-                    status = gupload(path.Substring(path.LastIndexOf('/') + 1), q, body.ToArray(), ref reply);
+                    status = gupload(path.Substring(path.LastIndexOf('/') + 1), q, body, ref reply);
                 }
             }
             catch (Exception e)
@@ -156,7 +157,7 @@ namespace VideoSite
                     upload.Description = q["description"] ?? upload.Description;
                     return ok(new JObject { { "upload_token", token } });
                 case "youku.video.upload.complete":
-                    if (upload.Received == null || upload.Received.Contains(false))
+                    if (!allReceived(upload))
                         return error(1006, "slices missing");
                     if (md5(upload.Data) != upload.FileMd5)
                         return error(1007, "file_md5 mismatch");
@@ -198,7 +199,7 @@ namespace VideoSite
                     reply = nextSlice(upload);
                     return 201;
                 case "check":
-                    reply = new JObject { { "status", upload.Received == null || upload.Received.Contains(false) ? "4" : "1" }, { "upload_server_ip", "127.0.0.1" } };
+                    reply = new JObject { { "status", allReceived(upload) ? "1" : "4" }, { "upload_server_ip", "127.0.0.1" } };
                     return 200;
                 case "cancel_ext":
                     Uploads.Remove(q["upload_token"]);
@@ -220,6 +221,11 @@ namespace VideoSite
                 { "slice_task_id", id }, { "offset", id == 0 ? 0 : sliceOffset(upload, id) }, { "length", id == 0 ? 0 : sliceLength(upload, id) },
                 { "transferred", transferred }, { "finished", id == 0 }
             };
+        }
+
+        private static bool allReceived(Upload upload)
+        {
+            return upload.Received != null && !upload.Received.Contains(false);
         }
 
         private static long sliceOffset(Upload upload, int id)
