@@ -654,7 +654,7 @@ namespace YoukuWrapper
 
         /// <summary>
         /// Refuses while status is "4", then polls every 10 ms until status is "1" before sending
-        /// complete.
+        /// complete. A status that is not "1" within 30 seconds fails the job.
         /// </summary>
         private bool commit()
         {
@@ -664,8 +664,11 @@ namespace YoukuWrapper
                 Console.WriteLine("upload has not complete, should not commit");
                 return false;
             }
+            DateTime deadline = DateTime.UtcNow.AddSeconds(30);
             while (CheckStatus_["status"] != "1") // must wait till format slice finished
             {
+                if (DateTime.UtcNow > deadline)
+                    return false;
                 System.Threading.Thread.Sleep(10);
                 CheckStatus_ = check();
             }

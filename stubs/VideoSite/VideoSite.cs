@@ -199,7 +199,9 @@ namespace VideoSite
                     reply = nextSlice(upload);
                     return 201;
                 case "check":
-                    reply = new JObject { { "status", allReceived(upload) ? "1" : "4" }, { "upload_server_ip", "127.0.0.1" } };
+                    // An assembled file that fails its MD5 check stays at status 3.
+                    string status = !allReceived(upload) ? "4" : md5(upload.Data) == upload.FileMd5 ? "1" : "3";
+                    reply = new JObject { { "status", status }, { "upload_server_ip", "127.0.0.1" } };
                     return 200;
                 case "cancel_ext":
                     Uploads.Remove(q["upload_token"]);

@@ -102,6 +102,17 @@ namespace YoukuWrapper.Tests
         }
 
         [Fact]
+        public void ResumedUploadOfARewrittenFileEndsInError()
+        {
+            setStatusMidUpload("UPLOAD_STATUS_PAUSED");
+            new Random().NextBytes(Video);
+            File.WriteAllBytes(Path.Combine(Store, JobID + ".mp4"), Video);
+            Site.SliceDelayMs = 0;
+            Assert.True(start().WaitOne(60000));
+            Assert.Equal("UPLOAD_STATUS_ERROR", get("status"));
+        }
+
+        [Fact]
         public void CancelledUploadReachesCancelExt()
         {
             setStatusMidUpload("UPLOAD_STATUS_CANCELED");
