@@ -106,7 +106,7 @@ namespace YoukuWrapper.Tests
         {
             setStatusMidUpload("UPLOAD_STATUS_PAUSED");
             new Random().NextBytes(Video);
-            File.WriteAllBytes(Path.Combine(Store, JobID + ".mp4"), Video);
+            File.WriteAllBytes(get("path"), Video);
             Site.SliceDelayMs = 0;
             Assert.True(start().WaitOne(60000));
             Assert.Equal("UPLOAD_STATUS_ERROR", get("status"));
