@@ -263,7 +263,7 @@ namespace YoukuWrapper
 
             FileInfo fi = new FileInfo(VideoPath_);
 
-            FileSize_ = Convert.ToInt64(fi.Length);
+            FileSize_ = fi.Length;
 
             FileDir_ = fi.DirectoryName;
             FileName_ = fi.Name;
@@ -826,7 +826,7 @@ namespace YoukuWrapper
             uploadjobHelper.GetUploadInfo( out title, out tags, out description, out VideoPath_);
 
             FileInfo fileInfo = new FileInfo(VideoPath_);
-            FileSize_ = Convert.ToInt64(fileInfo.Length);
+            FileSize_ = fileInfo.Length;
             FileDir_ = fileInfo.DirectoryName;
             FileName_ = fileInfo.Name;
             FileExt_ = fileInfo.Extension;
