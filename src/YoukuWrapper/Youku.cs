@@ -341,8 +341,7 @@ namespace YoukuWrapper
                 operateParams.Add("sign_method", "md5");
             }
             // The sign depends on this key order, so sorting must happen before concatenation.
-            var ss = operateParams.OrderBy(i => i.Key);
-            foreach (var pair in ss)
+            foreach (var pair in operateParams.OrderBy(i => i.Key))
             {
                 if (servicePair.ContainsKey(pair.Key))
                 {
